@@ -92,7 +92,7 @@ namespace PDFixer
             var status = LicenseChecker.CurrentStatus;
             // Only a valid licence, or a trial with more than three days left, qualifies; three
             // days or fewer left blocks the prompt.
-            if (status != LicenseChecker.Status.Valid)
+            if (status != LicenseChecker.Status.Active)
             {
                 if (status == LicenseChecker.Status.Trial &&
                     LicenseChecker.TrialDaysLeft > TRIAL_MARGE_DAGEN) { /* ok */ }

@@ -22,7 +22,8 @@ namespace PDFixer
     /// </summary>
     internal static class Telemetry
     {
-        const string ENDPOINT = "https://stats.example/telemetry.php";
+        // PDFIXER_STATS_URL wijst het verzenden naar een andere server (de stand-in op deze machine).
+        static readonly string ENDPOINT = System.Environment.GetEnvironmentVariable("PDFIXER_STATS_URL") ?? "https://stats.example/telemetry.php";
         const string TOKEN = "YOUR_TELEMETRY_TOKEN";
         const int UPLOAD_STALE_DAYS = 7;
         const int HTTP_TIMEOUT_MS = 8000;
@@ -85,9 +86,9 @@ namespace PDFixer
             try
             {
                 var st = LicenseChecker.CurrentStatus;
-                // Any status other than Valid, Trial or Sandboxed counts as expired. If the status
+                // Any status other than Active, Trial or Sandboxed counts as expired. If the status
                 // lookup throws, the event is not counted as expired.
-                return st != LicenseChecker.Status.Valid && st != LicenseChecker.Status.Trial
+                return st != LicenseChecker.Status.Active && st != LicenseChecker.Status.Trial
                        && st != LicenseChecker.Status.Sandboxed;
             }
             catch { return false; }

@@ -11,8 +11,10 @@ namespace PDFixer
 {
     internal static class UpdateChecker
     {
-        private const string VERSION_URL  = "https://pdfixer.example/download/PDFixer_latest.txt";
-        private const string DOWNLOAD_BASE = "https://pdfixer.example/download/";
+        // PDFIXER_UPDATE_URL wijst de downloadmap naar een andere server (de stand-in op deze machine).
+        private static readonly string DOWNLOAD_BASE =
+            Environment.GetEnvironmentVariable("PDFIXER_UPDATE_URL") ?? "https://pdfixer.example/download/";
+        private static readonly string VERSION_URL  = DOWNLOAD_BASE + "PDFixer_latest.txt";
 
         public static readonly string CurrentVersion =
             Assembly.GetExecutingAssembly().GetName().Version.ToString(3);

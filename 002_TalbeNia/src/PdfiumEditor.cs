@@ -958,12 +958,12 @@ namespace TalbeNia
                 // Two bytes or fewer means only the null terminator: empty text.
                 if (benodigd <= 2) return ""; // alleen het afsluitende nul-teken
                 // The array is sized by the byte count, so it is twice as long as needed; the loop
-                // stops at the returned length.
+                // stops at the returned length, which is in bytes: gezien / 2 characters.
                 ushort[] buf = new ushort[benodigd];
                 uint gezien = FPDFTextObj_GetText(obj, textPage, buf, benodigd);
                 System.Text.StringBuilder sb = new System.Text.StringBuilder((int)gezien);
                 // Stops one before the end, so the closing null is not added.
-                for (uint t = 0; t + 1 < gezien; t++) sb.Append((char)buf[t]);
+                for (uint t = 0; t + 1 < gezien / 2; t++) sb.Append((char)buf[t]);
                 return sb.ToString();
             }
             catch { return null; }

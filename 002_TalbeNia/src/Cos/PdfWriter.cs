@@ -238,9 +238,9 @@ namespace TalbeNia.Cos
             foreach (byte c in b)
             {
                 // Parentheses and backslash are escaped so the literal string ends at the right
-                // place.
-                if (c == '(' || c == ')' || c == '\\') _s.WriteByte((byte)'\\');
-                _s.WriteByte(c);
+                // place; a CR as \r, because a reader turns a raw CR into LF.
+                if (c == '(' || c == ')' || c == '\\' || c == '\r') _s.WriteByte((byte)'\\');
+                _s.WriteByte(c == '\r' ? (byte)'r' : c);
             }
             _s.WriteByte((byte)')');
         }

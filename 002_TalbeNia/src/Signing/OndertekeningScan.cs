@@ -175,6 +175,8 @@ namespace TalbeNia.Signing
                     break;
                 }
             }
+            // BouncyCastle meldt een afwijkende message-digest met een exceptie in plaats van false.
+            catch (CmsException ex) when (ex.Message.StartsWith("message-digest attribute value does not match")) { info.Intact = false; }
             catch (Exception) { info.Intact = null; }
         }
 
