@@ -72,23 +72,23 @@ namespace PDFixer.Tests
                 Assert.Equal(14, LicenseChecker.TrialDaysLeft);
                 Assert.Contains("14", f.Controls[0].Controls[0].Text);
                 Assert.Equal(kopen, f.Controls.OfType<Button>().Any(b => b.Visible && b.Text == Lang.Get("lic_form_buy")));
-                Assert.False(f.Controls.OfType<Button>().Any(b => b.Visible && b.Text == Lang.Get("lic_form_retry")));
+                Assert.DoesNotContain(f.Controls.OfType<Button>(), b => b.Visible && b.Text == Lang.Get("lic_form_retry"));
                 Assert.True(LicentiePoort.MagOpslaanStil());
                 f.Close();
             }
         }
 
         [Theory]
-        [InlineData(13, LicenseChecker.Status.Trial, 1)]
-        [InlineData(14, LicenseChecker.Status.TrialExpired, 0)]
-        [InlineData(15, LicenseChecker.Status.TrialExpired, 0)]
-        public void Proefperiode_LooptVeertienDagenVanafDeEersteDag(int dagenTerug, LicenseChecker.Status status, int over)
+        [InlineData(13, true, 1)]
+        [InlineData(14, false, 0)]
+        [InlineData(15, false, 0)]
+        public void Proefperiode_LooptVeertienDagenVanafDeEersteDag(int dagenTerug, bool proef, int over)
         {
             ZetEersteDag(dagenTerug);
-            Assert.Equal(status, LicenseChecker.CurrentStatus);
+            Assert.Equal(proef ? LicenseChecker.Status.Trial : LicenseChecker.Status.TrialExpired, LicenseChecker.CurrentStatus);
             Assert.Equal(over, LicenseChecker.TrialDaysLeft);
             Assert.Equal(dagenTerug, LicenseChecker.TrialDaysUsed);
-            Assert.Equal(status == LicenseChecker.Status.Trial, LicentiePoort.MagOpslaanStil());
+            Assert.Equal(proef, LicentiePoort.MagOpslaanStil());
         }
 
         [Fact]

@@ -24,8 +24,10 @@ namespace PDFixer.Tests
         public void Dispose()
         {
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", _xdgVoor);
+            bool leeg = false;
             using (RegistryKey k = Registry.CurrentUser.OpenSubKey(BELEID, true))
-                if (k != null) k.DeleteValue(_naam, false);
+                if (k != null) { k.DeleteValue(_naam, false); leeg = k.ValueCount == 0 && k.SubKeyCount == 0; }
+            if (leeg) Registry.CurrentUser.DeleteSubKey(BELEID, false);
             Lang.Init("nl");
             Directory.Delete(_map, true);
         }

@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.Globalization;
 using System.IO;
 using System.Linq;
@@ -176,19 +177,47 @@ namespace PDFixer.Tests
             }
         }
 
+        /// <summary>Twee echte starts van PDFixer.exe. Een eigen USER geeft een eigen pijpnaam, zodat
+        /// geen ander lopend PDFixer meedoet; een eigen HOME houdt het register apart.</summary>
         [Fact]
-        public void TweedeStart_GeeftHetBestandAanHetOpenVenster()
+        public void TweedeStart_GeeftHetBestandAanHetOpenVenster_EnStopt()
         {
-            string pad = Pdf(TestPdf.Maak("doorgegeven"));
-            using (var venster = new ShellForm())
+            string a = Pdf(TestPdf.Maak("a")), b = Pdf(TestPdf.Maak("b"));
+            Process eerste = Start(a);
+            try
             {
-                IntPtr greep = venster.Handle;
-                EenVenster.Luister(venster);
-                Assert.True(EenVenster.StuurNaarLopende(new[] { pad }));
-                DateTime tot = DateTime.Now.AddSeconds(5);
-                while (venster.Pad != pad && DateTime.Now < tot) { Application.DoEvents(); System.Threading.Thread.Sleep(20); }
-                Assert.Equal(pad, venster.Pad);
+                Assert.True(Wacht(() => Geopend() == 1));
+                Process tweede = Start(b);
+                Assert.True(tweede.WaitForExit(20000));
+                Assert.Equal(0, tweede.ExitCode);
+                Assert.True(Wacht(() => Geopend() == 2));
+                Assert.False(eerste.HasExited);
             }
+            finally { if (!eerste.HasExited) eerste.Kill(); }
+        }
+
+        private Process Start(string pdf)
+        {
+            var psi = new ProcessStartInfo("mono", "\"" + typeof(ShellForm).Assembly.Location + "\" \"" + pdf + "\"")
+            { UseShellExecute = false };
+            psi.EnvironmentVariables["USER"] = "shelltest" + Path.GetFileName(_map);
+            psi.EnvironmentVariables["HOME"] = _map;
+            psi.EnvironmentVariables["XDG_DATA_HOME"] = _map;
+            foreach (string v in new[] { "PDFIXER_UPDATE_URL", "PDFIXER_STATS_URL", "PDFIXER_LICENSE_URL" })
+                psi.EnvironmentVariables[v] = "http://127.0.0.1:9/";
+            return Process.Start(psi);
+        }
+
+        private int Geopend()
+        {
+            try { return Teller("pdf_opened"); } catch (Exception) { return -1; }
+        }
+
+        private static bool Wacht(Func<bool> klaar)
+        {
+            for (DateTime tot = DateTime.Now.AddSeconds(20); DateTime.Now < tot; System.Threading.Thread.Sleep(100))
+                if (klaar()) return true;
+            return false;
         }
     }
 }

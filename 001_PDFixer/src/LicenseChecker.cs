@@ -211,6 +211,7 @@ namespace PDFixer
             return new LicentieInfo { Managers = a.managers ?? new List<string>(), SeatsUsed = a.seats_used, SeatLimit = a.seat_limit };
         }
 
+#pragma warning disable 649 // gevuld door DataContractJsonSerializer
         [DataContract]
         sealed class Antwoord
         {
@@ -224,6 +225,7 @@ namespace PDFixer
             [DataMember(Name = "seat_limit")] public int seat_limit;
             public bool Ok;
         }
+#pragma warning restore 649
 
         static void Bewaar(Antwoord a)
         {

@@ -109,6 +109,7 @@ namespace PDFixer
                 FlatStyle = FlatStyle.Flat, ForeColor = Color.FromArgb(0, 100, 200),
                 BackColor = Color.White, Cursor = Cursors.Hand,
                 Visible = LicenseChecker.CurrentStatus != LicenseChecker.Status.Active
+                    && LicenseChecker.CurrentStatus != LicenseChecker.Status.Offline
             };
             btnBuy.FlatAppearance.BorderColor = Color.FromArgb(0, 100, 200);
 
@@ -134,7 +135,7 @@ namespace PDFixer
 
             bool offline = LicenseChecker.CurrentStatus == LicenseChecker.Status.Offline;
             // Also shares that position; it appears only in the Offline state, where btnBuy is
-            // visible too unless the policy hides it.
+            // hidden so that it does not cover this button.
             Button btnRetry = new Button
             {
                 Text = Lang.Get("lic_form_retry"), Location = new Point(20, 294), Size = new Size(160, 32),

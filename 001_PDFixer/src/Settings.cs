@@ -44,29 +44,26 @@ namespace PDFixer
         {
             try
             {
-              lock (_lock)
-              {
-                List<string> regels = Lees();
-                string nieuw = key + "=" + (value ?? "");
-                int i = Zoek(regels, section, key);
-                if (i >= 0) regels[i] = nieuw;
-                else
+                lock (_lock)
                 {
-                    // Achter de laatste regel van de sectie, of een nieuwe sectie achteraan.
+                    List<string> regels = Lees();
+                    string nieuw = key + "=" + (value ?? "");
+                    int i = Zoek(regels, section, key);
                     int kop = regels.FindIndex(r => IsSectie(r, section));
-                    if (kop < 0) { regels.Add("[" + section + "]"); regels.Add(nieuw); }
+                    if (i >= 0) regels[i] = nieuw;
+                    else if (kop < 0) { regels.Add("[" + section + "]"); regels.Add(nieuw); }
                     else
                     {
+                        // Achter de laatste niet-lege regel van de sectie.
                         int na = kop + 1;
                         for (int j = kop + 1; j < regels.Count && !IsKop(regels[j]); j++)
                             if (regels[j].Trim().Length > 0) na = j + 1;
                         regels.Insert(na, nieuw);
                     }
+                    string pad = IniPath;
+                    Directory.CreateDirectory(Path.GetDirectoryName(pad));
+                    File.WriteAllText(pad, string.Join("\r\n", regels) + "\r\n", new UTF8Encoding(false));
                 }
-                string pad = IniPath;
-                Directory.CreateDirectory(Path.GetDirectoryName(pad));
-                File.WriteAllText(pad, string.Join("\r\n", regels) + "\r\n", new UTF8Encoding(false));
-              }
             }
             catch { }
         }

@@ -109,15 +109,19 @@ namespace PDFixer.Ui2
             {
                 f.Item1.Titel = Tekst(f.Item3, f.Item1.Titel);
                 f.Item2.AccessibleName = f.Item1.Titel;
-                if (TextRenderer.MeasureText(f.Item1.Titel, Theme.Klein).Width > RailBreedte - 6) passen = false;
+                if (TextRenderer.MeasureText(f.Item1.Titel, Theme.Klein).Width > RailBreedte - 8) passen = false;
             }
             if (!passen)
+            {
+                // Zoals de flyout: de instelling gaat uit (zonder bewaren) en wordt inactief.
+                _railTekst = false;
                 foreach (var f in _flyouts)
                 {
                     var instellingen = f.Item1 as InstellingenFlyout;
                     if (instellingen != null) instellingen.RailLabelsPassen = false;
                 }
-            bool labels = _railTekst && passen;
+            }
+            bool labels = _railTekst;
             foreach (var f in _flyouts)
             {
                 f.Item2.Height = labels ? 56 : 40;
