@@ -23,7 +23,7 @@ namespace PDFixer
     internal static class Telemetry
     {
         // PDFIXER_STATS_URL wijst het verzenden naar een andere server (de stand-in op deze machine).
-        static readonly string ENDPOINT = System.Environment.GetEnvironmentVariable("PDFIXER_STATS_URL") ?? "https://stats.example/telemetry.php";
+        static string ENDPOINT => System.Environment.GetEnvironmentVariable("PDFIXER_STATS_URL") ?? "https://stats.example/telemetry.php";
         const string TOKEN = "YOUR_TELEMETRY_TOKEN";
         const int UPLOAD_STALE_DAYS = 7;
         const int HTTP_TIMEOUT_MS = 8000;

@@ -12,9 +12,9 @@ namespace PDFixer
     internal static class UpdateChecker
     {
         // PDFIXER_UPDATE_URL wijst de downloadmap naar een andere server (de stand-in op deze machine).
-        private static readonly string DOWNLOAD_BASE =
+        private static string DOWNLOAD_BASE =>
             Environment.GetEnvironmentVariable("PDFIXER_UPDATE_URL") ?? "https://pdfixer.example/download/";
-        private static readonly string VERSION_URL  = DOWNLOAD_BASE + "PDFixer_latest.txt";
+        private static string VERSION_URL => DOWNLOAD_BASE + "PDFixer_latest.txt";
 
         public static readonly string CurrentVersion =
             Assembly.GetExecutingAssembly().GetName().Version.ToString(3);
