@@ -26,9 +26,9 @@ namespace PDFixer.Tests
             Assert.Equal(1, lib.LoadFromFile(bron, "gebruiker"));
             Assert.Equal(1, lib.SaveToFile(uit));
 
-            Assert.Equal(0, Draai("qpdf", "--requires-password \"" + uit + "\"").Item1);
-            Assert.Equal(0, Draai("qpdf", "--password=gebruiker --check \"" + uit + "\"").Item1);
-            var tekst = Draai("pdftotext", "-upw gebruiker \"" + uit + "\" -");
+            Assert.Equal(0, TestPdf.Draai("qpdf", "--requires-password \"" + uit + "\"").Item1);
+            Assert.Equal(0, TestPdf.Draai("qpdf", "--password=gebruiker --check \"" + uit + "\"").Item1);
+            var tekst = TestPdf.Draai("pdftotext", "-upw gebruiker \"" + uit + "\" -");
             Assert.Equal(0, tekst.Item1);
             Assert.Contains("geheime tekst", tekst.Item2);
             Assert.Contains("pagina twee", tekst.Item2);
@@ -46,20 +46,9 @@ namespace PDFixer.Tests
         {
             string plat = Path.Combine(_map, "in.pdf"), bron = Path.Combine(_map, "versleuteld.pdf");
             File.WriteAllBytes(plat, TestPdf.Maak("geheime tekst", "pagina twee"));
-            var r = Draai("qpdf", "--allow-weak-crypto --encrypt gebruiker eigenaar " + sterkte + " -- \"" + plat + "\" \"" + bron + "\"");
+            var r = TestPdf.Draai("qpdf", "--allow-weak-crypto --encrypt gebruiker eigenaar " + sterkte + " -- \"" + plat + "\" \"" + bron + "\"");
             Assert.True(r.Item1 == 0, r.Item2);
             return bron;
-        }
-
-        private static Tuple<int, string> Draai(string exe, string args)
-        {
-            var psi = new ProcessStartInfo(exe, args) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
-            using (var p = Process.Start(psi))
-            {
-                string s = p.StandardOutput.ReadToEnd() + p.StandardError.ReadToEnd();
-                p.WaitForExit();
-                return Tuple.Create(p.ExitCode, s);
-            }
         }
     }
 }

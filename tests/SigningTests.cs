@@ -127,14 +127,7 @@ namespace PDFixer.Tests
         [Fact]
         public void ZichtbareHandtekening_BeeldInDeRechthoek()
         {
-            byte[] png;
-            using (var bmp = new Bitmap(40, 20))
-            using (var ms = new MemoryStream())
-            {
-                using (var g = Graphics.FromImage(bmp)) g.Clear(Color.Red);
-                bmp.Save(ms, ImageFormat.Png);
-                png = ms.ToArray();
-            }
+            byte[] png = TestPdf.Png(40, 20, Color.Red);
             var opties = Opties();
             opties.Timestamp = false;
             opties.VisibleRect = new double[] { 100, 100, 300, 200 };
