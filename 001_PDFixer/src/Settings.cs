@@ -13,15 +13,6 @@ namespace PDFixer
     {
         private static readonly object _lock = new object();
 
-        private static string IniPath
-        {
-            get
-            {
-                return Path.Combine(Path.Combine(Environment.GetFolderPath(
-                    Environment.SpecialFolder.LocalApplicationData), "PDFixer"), "settings.ini");
-            }
-        }
-
         /// <summary>De waarde van sleutel in sectie; def wanneer die er niet is of het bestand onleesbaar is.</summary>
         public static string Get(string section, string key, string def)
         {
@@ -60,7 +51,7 @@ namespace PDFixer
                             if (regels[j].Trim().Length > 0) na = j + 1;
                         regels.Insert(na, nieuw);
                     }
-                    string pad = IniPath;
+                    string pad = SettingsTransfer.IniPath;
                     Directory.CreateDirectory(Path.GetDirectoryName(pad));
                     File.WriteAllText(pad, string.Join("\r\n", regels) + "\r\n", new UTF8Encoding(false));
                 }
@@ -70,7 +61,7 @@ namespace PDFixer
 
         private static List<string> Lees()
         {
-            string pad = IniPath;
+            string pad = SettingsTransfer.IniPath;
             return File.Exists(pad) ? new List<string>(File.ReadAllLines(pad, Encoding.UTF8)) : new List<string>();
         }
 

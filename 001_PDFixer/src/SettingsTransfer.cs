@@ -17,7 +17,7 @@ namespace PDFixer
     /// </summary>
     internal static class SettingsTransfer
     {
-        private static string LocalDir
+        internal static string LocalDir
         {
             get
             {
@@ -26,7 +26,7 @@ namespace PDFixer
             }
         }
 
-        private static string IniPath
+        internal static string IniPath
         {
             get { return Path.Combine(LocalDir, "settings.ini"); }
         }

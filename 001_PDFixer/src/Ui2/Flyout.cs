@@ -55,9 +55,7 @@ namespace PDFixer.Ui2
         /// <summary>Toont kort "Opgeslagen" onder de titel.</summary>
         protected void MeldOpgeslagen()
         {
-            string t = null;
-            try { t = Lang.Get("ui2_saved"); } catch { }
-            _melding.Text = string.IsNullOrEmpty(t) ? "Opgeslagen" : t;
+            _melding.Text = InstellingenFlyout.Tekst("ui2_saved", "Opgeslagen");
             _klok.Stop();
             _klok.Start();
         }

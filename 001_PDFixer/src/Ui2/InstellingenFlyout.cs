@@ -605,7 +605,7 @@ namespace PDFixer.Ui2
                 "PDFixer", MessageBoxButtons.OK, MessageBoxIcon.Warning);
         }
 
-        private static string Tekst(string sleutel, string terugval)
+        internal static string Tekst(string sleutel, string terugval)
         {
             // An empty or missing translation, or a failure in Lang, falls back to the built-in
             // Dutch text.

@@ -107,7 +107,7 @@ namespace PDFixer.Ui2
             bool passen = true;
             foreach (var f in _flyouts)
             {
-                f.Item1.Titel = Tekst(f.Item3, f.Item1.Titel);
+                f.Item1.Titel = InstellingenFlyout.Tekst(f.Item3, f.Item1.Titel);
                 f.Item2.AccessibleName = f.Item1.Titel;
                 if (TextRenderer.MeasureText(f.Item1.Titel, Theme.Klein).Width > RailBreedte - 8) passen = false;
             }
@@ -181,10 +181,10 @@ namespace PDFixer.Ui2
             _info.Visible = info.Aantal > 0;
             if (info.Aantal > 0)
             {
-                string regel = string.Format(Tekst("ui2_sig_by", "Ondertekend door {0}"), info.Ondertekenaar);
+                string regel = string.Format(InstellingenFlyout.Tekst("ui2_sig_by", "Ondertekend door {0}"), info.Ondertekenaar);
                 if (info.Getekend.HasValue) regel += ", " + info.Getekend.Value.ToString("d MMM yyyy HH:mm");
-                if (info.Intact == true) regel += " — " + Tekst("ui2_sig_ok", "handtekening intact");
-                else if (info.Intact == false) regel += " — " + Tekst("ui2_sig_broken", "document gewijzigd na ondertekening");
+                if (info.Intact == true) regel += " — " + InstellingenFlyout.Tekst("ui2_sig_ok", "handtekening intact");
+                else if (info.Intact == false) regel += " — " + InstellingenFlyout.Tekst("ui2_sig_broken", "document gewijzigd na ondertekening");
                 _info.Text = (info.Intact == false ? "⚠ " : "✔ ") + regel;
             }
         }
@@ -308,7 +308,7 @@ namespace PDFixer.Ui2
         internal void VraagUpdate()
         {
             Telemetry.UpdatePromptShown();
-            if (MessageBox.Show(this, string.Format(Tekst("upd_ask",
+            if (MessageBox.Show(this, string.Format(InstellingenFlyout.Tekst("upd_ask",
                         "Er is een nieuwe versie van PDFixer: {0} (je hebt {1}). Nu bijwerken?"),
                         UpdateChecker.LatestVersion, UpdateChecker.CurrentVersion),
                     "PDFixer", MessageBoxButtons.YesNo, MessageBoxIcon.Information) != DialogResult.Yes)
@@ -330,9 +330,9 @@ namespace PDFixer.Ui2
         {
             _voortgang.Style = p < 0 ? ProgressBarStyle.Marquee : ProgressBarStyle.Blocks;
             if (p >= 0) _voortgang.Value = Math.Min(100, p);
-            _status.Text = p == -1 ? Tekst("upd_unpack", "Pakken uit…")
-                : p == -2 ? Tekst("upd_start", "Starten…")
-                : Tekst("upd_download", "Update downloaden…") + " " + p + "%";
+            _status.Text = p == -1 ? InstellingenFlyout.Tekst("upd_unpack", "Pakken uit…")
+                : p == -2 ? InstellingenFlyout.Tekst("upd_start", "Starten…")
+                : InstellingenFlyout.Tekst("upd_download", "Update downloaden…") + " " + p + "%";
         }
 
         private void OpUi(Action a)
@@ -345,7 +345,7 @@ namespace PDFixer.Ui2
 
         private void ToonDiagnose()
         {
-            string map = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "PDFixer");
+            string map = SettingsTransfer.LocalDir;
             var sb = new StringBuilder();
             foreach (string naam in new[] { "ui2_debug.txt", "import.log" })
             {
@@ -357,7 +357,7 @@ namespace PDFixer.Ui2
             }
             using (Form f = new Form())
             {
-                f.Text = Tekst("set_diag", "Diagnosegegevens tonen");
+                f.Text = InstellingenFlyout.Tekst("set_diag", "Diagnosegegevens tonen");
                 f.StartPosition = FormStartPosition.CenterParent;
                 f.ClientSize = new Size(640, 420);
                 f.ShowInTaskbar = false;
@@ -377,15 +377,8 @@ namespace PDFixer.Ui2
 
         private void Fout(string wat)
         {
-            MessageBox.Show(this, string.Format(Tekst("set_transfer_fail", "Dat is niet gelukt: {0}"), wat),
+            MessageBox.Show(this, string.Format(InstellingenFlyout.Tekst("set_transfer_fail", "Dat is niet gelukt: {0}"), wat),
                 "PDFixer", MessageBoxButtons.OK, MessageBoxIcon.Warning);
-        }
-
-        private static string Tekst(string sleutel, string terugval)
-        {
-            try { string t = Lang.Get(sleutel); if (!string.IsNullOrEmpty(t)) return t; }
-            catch { }
-            return terugval;
         }
     }
 }

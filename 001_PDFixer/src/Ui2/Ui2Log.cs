@@ -13,7 +13,7 @@ namespace PDFixer.Ui2
         {
             try
             {
-                string map = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "PDFixer");
+                string map = SettingsTransfer.LocalDir;
                 string regel = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "  " + wat + ": "
                     + (ex == null ? "" : ex.GetType().Name + ": " + (ex.Message ?? "").Replace("\r", " ").Replace("\n", " ")) + "\r\n";
                 lock (_lock)
