@@ -38,7 +38,7 @@ namespace PDFixer.Tests
 
             string uit = Pad("uit.pdf");
             File.WriteAllBytes(uit, PdfWriter.Write(doc.Objects, doc.Gens, doc.Trailer));
-            Assert.Equal(0, TestPdf.Draai("qpdf", "--check \"" + uit + "\"").Item1);
+            Assert.Equal(0, TestHulp.Draai("qpdf", "--check \"" + uit + "\"").Item1);
             Assert.Equal(new[] { "een", "twee", "drie" }, Teksten(PdfDocument.Load(File.ReadAllBytes(uit))));
         }
 
@@ -68,7 +68,7 @@ namespace PDFixer.Tests
 
             string uit = Pad("update.pdf");
             File.WriteAllBytes(uit, update);
-            Assert.Equal(0, TestPdf.Draai("qpdf", "--check \"" + uit + "\"").Item1);
+            Assert.Equal(0, TestHulp.Draai("qpdf", "--check \"" + uit + "\"").Item1);
             Assert.Equal(xref, IncrementalWriter.FindStartxref(update));
             PdfDocument na = PdfDocument.Load(update);
             Assert.Equal(new[] { "nieuw", "blijft" }, Teksten(na));
@@ -144,7 +144,7 @@ namespace PDFixer.Tests
             string tekst = PdfText.Latin1.GetString(File.ReadAllBytes(terug));
             Assert.StartsWith("%PDF-1.7", tekst);
             Assert.DoesNotContain("/BrotliDecode", tekst);
-            Assert.Equal(0, TestPdf.Draai("qpdf", "--check \"" + terug + "\"").Item1);
+            Assert.Equal(0, TestHulp.Draai("qpdf", "--check \"" + terug + "\"").Item1);
             Assert.Equal(new[] { "een", "twee" }, Teksten(PdfDocument.Load(File.ReadAllBytes(terug))));
         }
 
@@ -172,7 +172,7 @@ namespace PDFixer.Tests
         {
             string bron = Pad("qin.pdf"), uit = Pad("q" + Guid.NewGuid().ToString("N") + ".pdf");
             File.WriteAllBytes(bron, pdf);
-            var r = TestPdf.Draai("qpdf", opties + " \"" + bron + "\" \"" + uit + "\"");
+            var r = TestHulp.Draai("qpdf", opties + " \"" + bron + "\" \"" + uit + "\"");
             Assert.True(r.Item1 == 0, r.Item2);
             return uit;
         }

@@ -26,9 +26,9 @@ namespace PDFixer.Tests
             Assert.Equal(1, lib.LoadFromFile(bron, "gebruiker"));
             Assert.Equal(1, lib.SaveToFile(uit));
 
-            Assert.Equal(0, TestPdf.Draai("qpdf", "--requires-password \"" + uit + "\"").Item1);
-            Assert.Equal(0, TestPdf.Draai("qpdf", "--password=gebruiker --check \"" + uit + "\"").Item1);
-            var tekst = TestPdf.Draai("pdftotext", "-upw gebruiker \"" + uit + "\" -");
+            Assert.Equal(0, TestHulp.Draai("qpdf", "--requires-password \"" + uit + "\"").Item1);
+            Assert.Equal(0, TestHulp.Draai("qpdf", "--password=gebruiker --check \"" + uit + "\"").Item1);
+            var tekst = TestHulp.Draai("pdftotext", "-upw gebruiker \"" + uit + "\" -");
             Assert.Equal(0, tekst.Item1);
             Assert.Contains("geheime tekst", tekst.Item2);
             Assert.Contains("pagina twee", tekst.Item2);
@@ -46,7 +46,7 @@ namespace PDFixer.Tests
         {
             string plat = Path.Combine(_map, "in.pdf"), bron = Path.Combine(_map, "versleuteld.pdf");
             File.WriteAllBytes(plat, TestPdf.Maak("geheime tekst", "pagina twee"));
-            var r = TestPdf.Draai("qpdf", "--allow-weak-crypto --encrypt gebruiker eigenaar " + sterkte + " -- \"" + plat + "\" \"" + bron + "\"");
+            var r = TestHulp.Draai("qpdf", "--allow-weak-crypto --encrypt gebruiker eigenaar " + sterkte + " -- \"" + plat + "\" \"" + bron + "\"");
             Assert.True(r.Item1 == 0, r.Item2);
             return bron;
         }

@@ -4,9 +4,6 @@ using System.Globalization;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
-using System.Text.RegularExpressions;
 using System.Threading;
 using System.Windows.Forms;
 using Microsoft.Win32;
@@ -33,10 +30,7 @@ namespace PDFixer.Tests
         {
             Directory.CreateDirectory(_map);
             Omgeving("XDG_DATA_HOME", Path.Combine(_map, "profiel"));
-            var l = new TcpListener(IPAddress.Loopback, 0);
-            l.Start();
-            _poort = ((IPEndPoint)l.LocalEndpoint).Port;
-            l.Stop();
+            _poort = TestHulp.VrijePoort();
             Lang.Init("nl");
             Telemetry.Init();
         }
@@ -76,13 +70,6 @@ namespace PDFixer.Tests
             }
         }
 
-        private static bool Wacht(Func<bool> klaar)
-        {
-            for (DateTime tot = DateTime.Now.AddSeconds(20); DateTime.Now < tot; Thread.Sleep(100))
-                if (klaar()) return true;
-            return false;
-        }
-
         /// <summary>De map met de stand-in powershell.exe, onder stubs/ van dit project (boven de testassembly).</summary>
         private static string StubBin()
         {
@@ -114,7 +101,7 @@ namespace PDFixer.Tests
                 // Dezelfde versie als de lopende wordt gelezen maar niet aangeboden.
                 File.WriteAllText(versie, UpdateChecker.CurrentVersion + "\nPDFixer_nieuw.zip\n");
                 UpdateChecker.CheckAsync(gevonden.Set);
-                Assert.True(Wacht(() => UpdateChecker.LatestVersion == UpdateChecker.CurrentVersion));
+                Assert.True(TestHulp.Wacht(() => UpdateChecker.LatestVersion == UpdateChecker.CurrentVersion));
                 Assert.False(gevonden.Wait(500));
 
                 // Per deel vergeleken, niet als tekst: 3.14.0 is nieuwer dan 3.4.0.
@@ -129,16 +116,11 @@ namespace PDFixer.Tests
             Assert.Null(fout);
             string zipPad = Directory.GetFiles(Path.Combine(_map, "profiel", "Temp"), "PDFixer_nieuw.zip", SearchOption.AllDirectories).Single();
             Assert.Equal(zip, File.ReadAllBytes(zipPad));
-            Assert.True(Wacht(() => File.Exists(log) && File.ReadAllText(log).Contains("ExtractToDirectory($ZipPath")));
+            Assert.True(TestHulp.Wacht(() => File.Exists(log) && File.ReadAllText(log).Contains("ExtractToDirectory($ZipPath")));
             string tekst = File.ReadAllText(log);
             Assert.Contains("-MainPid 4242 ", tekst);
             Assert.Contains("-ZipPath " + zipPad + " ", tekst);
             Assert.Contains("-File " + Path.Combine(Path.GetDirectoryName(zipPad), "pdfixer_update.ps1") + " ", tekst);
-        }
-
-        private static int Teller(string json, string naam)
-        {
-            return int.Parse(Regex.Match(File.ReadAllText(json), "\"" + naam + "\":(\\d+)").Groups[1].Value);
         }
 
         /// <summary>De stand-in voor de statistiekserver draait tijdens stap; geeft de ontvangen bodies.</summary>
@@ -160,13 +142,13 @@ namespace PDFixer.Tests
             Register(BELEID, "Telemetry", null);
             Telemetry.Init();
             Telemetry.Launched();
-            Assert.Equal(1, Teller(json, "launches"));
+            Assert.Equal(1, TestHulp.Teller(json, "launches"));
 
             string[] ontvangen = Ontvangen(Telemetry.UploadOnExit);
 
             Assert.Contains("event=usage_summary", Assert.Single(ontvangen));
             Assert.Contains("&launches=1&", ontvangen[0]);
-            Assert.Equal(0, Teller(json, "launches"));
+            Assert.Equal(0, TestHulp.Teller(json, "launches"));
             Assert.Matches("\"last_upload\":\"\\d{4}-", File.ReadAllText(json));
         }
 

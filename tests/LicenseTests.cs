@@ -2,8 +2,6 @@ using System;
 using System.Globalization;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Windows.Forms;
 using Microsoft.Win32;
 using Xunit;
@@ -33,10 +31,7 @@ namespace PDFixer.Tests
                 foreach (string n in Namen) k.DeleteValue(n, false);
             }
             using (RegistryKey k = Registry.CurrentUser.CreateSubKey(BELEID)) _buyVoor = k.GetValue("BuyButton");
-            var l = new TcpListener(IPAddress.Loopback, 0);
-            l.Start();
-            _poort = ((IPEndPoint)l.LocalEndpoint).Port;
-            l.Stop();
+            _poort = TestHulp.VrijePoort();
             Directory.CreateDirectory(_root);
             Environment.SetEnvironmentVariable("PDFIXER_LICENSE_URL", "http://127.0.0.1:" + _poort + "/licence/");
         }

@@ -4,7 +4,6 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text;
-using System.Text.RegularExpressions;
 using System.Windows.Forms;
 using Microsoft.Win32;
 using PDFixer.Ui2;
@@ -57,8 +56,7 @@ namespace PDFixer.Tests
 
         private int Teller(string naam)
         {
-            string json = File.ReadAllText(Path.Combine(_map, "PDFixer", "telemetry.json"));
-            return int.Parse(Regex.Match(json, "\"" + naam + "\":(\\d+)").Groups[1].Value);
+            return TestHulp.Teller(Path.Combine(_map, "PDFixer", "telemetry.json"), naam);
         }
 
         [Fact]
@@ -186,11 +184,11 @@ namespace PDFixer.Tests
             Process eerste = Start(a);
             try
             {
-                Assert.True(Wacht(() => Geopend() == 1));
+                Assert.True(TestHulp.Wacht(() => Geopend() == 1));
                 Process tweede = Start(b);
                 Assert.True(tweede.WaitForExit(20000));
                 Assert.Equal(0, tweede.ExitCode);
-                Assert.True(Wacht(() => Geopend() == 2));
+                Assert.True(TestHulp.Wacht(() => Geopend() == 2));
                 Assert.False(eerste.HasExited);
             }
             finally { if (!eerste.HasExited) eerste.Kill(); }
@@ -211,13 +209,6 @@ namespace PDFixer.Tests
         private int Geopend()
         {
             try { return Teller("pdf_opened"); } catch (Exception) { return -1; }
-        }
-
-        private static bool Wacht(Func<bool> klaar)
-        {
-            for (DateTime tot = DateTime.Now.AddSeconds(20); DateTime.Now < tot; System.Threading.Thread.Sleep(100))
-                if (klaar()) return true;
-            return false;
         }
     }
 }

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
@@ -12,18 +11,6 @@ namespace PDFixer.Tests
     /// <summary>Maakt kleine PDF's voor de tests: per pagina één regel Helvetica-tekst.</summary>
     internal static class TestPdf
     {
-        /// <summary>Draait een hulpprogramma (qpdf, pdftotext): exitcode en uitvoer.</summary>
-        public static Tuple<int, string> Draai(string exe, string args)
-        {
-            var psi = new ProcessStartInfo(exe, args) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
-            using (var p = Process.Start(psi))
-            {
-                string s = p.StandardOutput.ReadToEnd() + p.StandardError.ReadToEnd();
-                p.WaitForExit();
-                return Tuple.Create(p.ExitCode, s);
-            }
-        }
-
         /// <summary>Een effen PNG-beeld.</summary>
         public static byte[] Png(int breedte, int hoogte, Color kleur)
         {
