@@ -63,7 +63,7 @@ namespace PDFixer.Tests
             IncrementalWriter.WriteObject(ms, pagina.Num, 0, PdfWriter.EncodeValue(p1));
             long xref = ms.Position;
             IncrementalWriter.WriteXref(ms, offsets, new Dictionary<int, int>(), ((PdfRef)doc.Trailer.Get("Root")).Num,
-                IncrementalWriter.FindStartxref(basis), nieuw + 1, xref, doc.Trailer.Get("ID"));
+                IncrementalWriter.FindStartxref(basis), nieuw + 1, xref, doc.Trailer);
             byte[] update = ms.ToArray();
 
             string uit = Pad("update.pdf");

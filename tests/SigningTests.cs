@@ -122,6 +122,13 @@ namespace PDFixer.Tests
             PdfStream crl = (PdfStream)doc.Resolve(crls[0]);
             Assert.Equal(_f.Certs.Crl, Zlib.Inflate(crl.Raw));
             Assert.True(Onderzoek(lt).Intact);
+            // De nieuwste trailer houdt /Info van de vorige (§7.5.6), na ondertekenen en na LTV.
+            foreach (byte[] uitvoer in new[] { getekend, lt })
+            {
+                string pad = Path.Combine(_map, Guid.NewGuid().ToString("N") + ".pdf");
+                File.WriteAllBytes(pad, uitvoer);
+                Assert.Matches("Title: +Proef", TestHulp.Draai("pdfinfo", "\"" + pad + "\"").Item2);
+            }
         }
 
         [Fact]

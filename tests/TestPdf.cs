@@ -63,8 +63,12 @@ namespace PDFixer.Tests
             cat.Set("Type", new PdfName("Catalog"));
             cat.Set("Pages", new PdfRef(2, 0));
             objs[1] = cat;
+            var info = new PdfDict();
+            info.Set("Title", new PdfString("Proef"));
+            objs[n] = info;
             var trailer = new PdfDict();
             trailer.Set("Root", new PdfRef(1, 0));
+            trailer.Set("Info", new PdfRef(n, 0));
             return PdfWriter.Write(objs, gens, trailer);
         }
     }

@@ -36,10 +36,11 @@ namespace TalbeNia.Cos
 
         /// <summary>
         /// Schrijft de xref-sectie van de update (één subsectie per reeks opeenvolgende nummers),
-        /// de trailer met Size, Root, Prev en (indien gegeven) ID, en startxref met %%EOF.
+        /// de trailer en startxref met %%EOF. De trailer houdt alle sleutels van de vorige trailer
+        /// (Info, ID, Encrypt…) behalve Prev en XRefStm (§7.5.6), met nieuwe Size, Root en Prev.
         /// </summary>
         public static void WriteXref(Stream s, SortedDictionary<int, long> offsets, Dictionary<int, int> gens,
-            int rootNum, long prevOff, int size, long xrefOff, PdfObject id)
+            int rootNum, long prevOff, int size, long xrefOff, PdfDict vorigeTrailer)
         {
             Ascii(s, "xref\n");
             List<int> nums = new List<int>(offsets.Keys);
@@ -53,10 +54,11 @@ namespace TalbeNia.Cos
                         + Gen(gens, nums[i]).ToString("D5", CultureInfo.InvariantCulture) + " n \n");
             }
             PdfDict tr = new PdfDict();
+            foreach (KeyValuePair<string, PdfObject> kv in vorigeTrailer.Items) tr.Set(kv.Key, kv.Value);
+            tr.Remove("Prev"); tr.Remove("XRefStm");
             tr.Set("Size", new PdfNumber(size));
             tr.Set("Root", new PdfRef(rootNum, Gen(gens, rootNum)));
             if (prevOff >= 0) tr.Set("Prev", new PdfNumber(prevOff));
-            if (id != null) tr.Set("ID", id);
             Ascii(s, "trailer\n");
             byte[] t = PdfWriter.EncodeValue(tr);
             s.Write(t, 0, t.Length);

@@ -207,7 +207,7 @@ namespace TalbeNia.Signing
             // The xref section comes after all objects, and its offset becomes the new startxref.
             long xrefOff = ms.Position;
             IncrementalWriter.WriteXref(ms, offsets, gens, rootNum, prevOff, next, xrefOff,
-                doc.Trailer.Get("ID"));
+                doc.Trailer);
             return ms.ToArray();
         }
 

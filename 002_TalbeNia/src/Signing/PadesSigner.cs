@@ -160,7 +160,7 @@ namespace TalbeNia.Signing
                 IncrementalWriter.WriteObject(ms, u.Key, gens[u.Key], u.Value);
             }
             long xrefOff = ms.Position;
-            IncrementalWriter.WriteXref(ms, offsets, gens, rootRef.Num, prevOff, next, xrefOff, doc.Trailer.Get("ID"));
+            IncrementalWriter.WriteXref(ms, offsets, gens, rootRef.Num, prevOff, next, xrefOff, doc.Trailer);
             byte[] uit = ms.ToArray();
 
             // Plaatshouders invullen: /ByteRange over alles behalve de /Contents-hexstring (<…>).
