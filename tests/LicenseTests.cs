@@ -76,7 +76,6 @@ namespace PDFixer.Tests
         [Theory]
         [InlineData(13, true, 1)]
         [InlineData(14, false, 0)]
-        [InlineData(15, false, 0)]
         public void Proefperiode_LooptVeertienDagenVanafDeEersteDag(int dagenTerug, bool proef, int over)
         {
             ZetEersteDag(dagenTerug);

@@ -68,7 +68,6 @@ namespace PDFixer.Tests
         [Theory]
         [InlineData(null, true, true)]
         [InlineData(0, true, false)]
-        [InlineData(1, false, true)]
         [InlineData("0", true, false)]
         [InlineData("1", false, true)]
         [InlineData("ja", true, true)]

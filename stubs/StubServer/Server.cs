@@ -17,7 +17,6 @@ using Org.BouncyCastle.Crypto;
 using Org.BouncyCastle.Crypto.Generators;
 using Org.BouncyCastle.Crypto.Operators;
 using Org.BouncyCastle.Math;
-using Org.BouncyCastle.Pkcs;
 using Org.BouncyCastle.Security;
 using Org.BouncyCastle.Tsp;
 using Org.BouncyCastle.Utilities.Collections;
@@ -39,7 +38,7 @@ namespace StubServer
         {
             _root = Path.GetFullPath(root);
             Directory.CreateDirectory(_root);
-            _tsa = MaakTsa(Path.Combine(_root, "tsa.pfx"));
+            _tsa = MaakTsa();
             _listener = new TcpListener(IPAddress.Loopback, port);
             _listener.Start();
             new Thread(Accepteer) { IsBackground = true }.Start();
@@ -137,39 +136,24 @@ namespace StubServer
                 return _tsa.Generate(req, BigInteger.ValueOf(DateTime.UtcNow.Ticks), DateTime.UtcNow).GetEncoded();
         }
 
-        /// <summary>The TSA key and certificate: from tsa.pfx (password "tsa") when present, else made now.</summary>
-        private static TimeStampResponseGenerator MaakTsa(string pfx)
+        /// <summary>The TSA key and certificate, made when the server starts.</summary>
+        private static TimeStampResponseGenerator MaakTsa()
         {
-            AsymmetricKeyParameter key;
-            X509Certificate cert;
-            if (File.Exists(pfx))
-            {
-                Pkcs12Store p12 = new Pkcs12StoreBuilder().Build();
-                using (FileStream f = File.OpenRead(pfx)) p12.Load(f, "tsa".ToCharArray());
-                string alias = null;
-                foreach (string a in p12.Aliases) if (p12.IsKeyEntry(a)) alias = a;
-                key = p12.GetKey(alias).Key;
-                cert = p12.GetCertificate(alias).Certificate;
-            }
-            else
-            {
-                RsaKeyPairGenerator kpg = new RsaKeyPairGenerator();
-                kpg.Init(new KeyGenerationParameters(new SecureRandom(), 2048));
-                AsymmetricCipherKeyPair kp = kpg.GenerateKeyPair();
-                var gen = new Org.BouncyCastle.X509.X509V3CertificateGenerator();
-                X509Name naam = new X509Name("CN=StubServer Test TSA,O=Stand-in");
-                gen.SetSerialNumber(BigInteger.ValueOf(DateTime.UtcNow.Ticks));
-                gen.SetIssuerDN(naam);
-                gen.SetSubjectDN(naam);
-                gen.SetNotBefore(DateTime.UtcNow.AddDays(-1));
-                gen.SetNotAfter(DateTime.UtcNow.AddYears(5));
-                gen.SetPublicKey(kp.Public);
-                gen.AddExtension(X509Extensions.ExtendedKeyUsage, true, new ExtendedKeyUsage(KeyPurposeID.id_kp_timeStamping));
-                gen.AddExtension(X509Extensions.KeyUsage, true, new KeyUsage(KeyUsage.DigitalSignature | KeyUsage.NonRepudiation));
-                cert = gen.Generate(new Asn1SignatureFactory("SHA256WithRSA", kp.Private));
-                key = kp.Private;
-            }
-            var tokens = new TimeStampTokenGenerator(key, cert, TspAlgorithms.Sha256, "2.5.29.32.0");
+            RsaKeyPairGenerator kpg = new RsaKeyPairGenerator();
+            kpg.Init(new KeyGenerationParameters(new SecureRandom(), 2048));
+            AsymmetricCipherKeyPair kp = kpg.GenerateKeyPair();
+            var gen = new Org.BouncyCastle.X509.X509V3CertificateGenerator();
+            X509Name naam = new X509Name("CN=StubServer Test TSA,O=Stand-in");
+            gen.SetSerialNumber(BigInteger.ValueOf(DateTime.UtcNow.Ticks));
+            gen.SetIssuerDN(naam);
+            gen.SetSubjectDN(naam);
+            gen.SetNotBefore(DateTime.UtcNow.AddDays(-1));
+            gen.SetNotAfter(DateTime.UtcNow.AddYears(5));
+            gen.SetPublicKey(kp.Public);
+            gen.AddExtension(X509Extensions.ExtendedKeyUsage, true, new ExtendedKeyUsage(KeyPurposeID.id_kp_timeStamping));
+            gen.AddExtension(X509Extensions.KeyUsage, true, new KeyUsage(KeyUsage.DigitalSignature | KeyUsage.NonRepudiation));
+            X509Certificate cert = gen.Generate(new Asn1SignatureFactory("SHA256WithRSA", kp.Private));
+            var tokens = new TimeStampTokenGenerator(kp.Private, cert, TspAlgorithms.Sha256, "2.5.29.32.0");
             tokens.SetCertificates(CollectionUtilities.CreateStore(new List<X509Certificate> { cert }));
             return new TimeStampResponseGenerator(tokens, TspAlgorithms.Allowed);
         }
