@@ -20,7 +20,7 @@ namespace PDFixer.Tests
     public class ShellTests : IDisposable
     {
         const string SLEUTEL = "Software\\Evriza PDFixer";
-        static readonly string[] Namen = { LicenseChecker.W_KEY, LicenseChecker.W_PROEF };
+        static readonly string[] Namen = { LicenseChecker.W_KEY, LicenseChecker.W_PROEF, "Language" };
         readonly object[] _voor;
         readonly string _xdgVoor = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
         readonly string _map = Path.Combine(Path.GetTempPath(), "shell-" + Guid.NewGuid().ToString("N"));
@@ -94,7 +94,7 @@ namespace PDFixer.Tests
         }
 
         [Fact]
-        public void OndertekendePdf_InfobalkNoemtDeOndertekenaar()
+        public void OndertekendePdf_InfobalkNoemtDeOndertekenaar_NaOpslaanGewijzigd()
         {
             TestCerts certs = TestCerts.Maak(1, _map);
             byte[] getekend = PadesSigner.Sign(TestPdf.Maak("x"), certs.Gewoon,
@@ -103,6 +103,9 @@ namespace PDFixer.Tests
             {
                 venster.OpenBestand(Pdf(getekend));
                 Assert.Contains("Gewone Ondertekenaar", venster.InfoRegel);
+                Assert.Contains("handtekening intact", venster.InfoRegel);
+                venster.Opslaan();
+                Assert.Contains("document gewijzigd na ondertekening", venster.InfoRegel);
             }
         }
 
@@ -163,6 +166,21 @@ namespace PDFixer.Tests
                 Assert.True(vak.Checked);
                 vak.Checked = false;
                 Assert.Equal("0", Settings.Get("UI", "RailTekst", "1"));
+            }
+        }
+
+        [Fact]
+        public void Flyout_NaTaalwissel_OpnieuwGebouwdInDeNieuweTaal()
+        {
+            using (var venster = new ShellForm())
+            {
+                venster.Show();
+                Alle(venster).OfType<Button>().First(k => k.AccessibleName == "Instellingen").PerformClick();
+                Alle(venster).OfType<ComboBox>().Single().SelectedItem = "EN";
+                Application.DoEvents();
+                Assert.Equal("en", Lang.ActiveLang);
+                Assert.Single(Alle(venster).OfType<ComboBox>());
+                Assert.True(Alle(venster).OfType<CheckBox>().Single(c => c.Text == "Text on the buttons").Parent.Parent.Visible);
             }
         }
 

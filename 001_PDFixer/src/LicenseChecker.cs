@@ -173,6 +173,7 @@ namespace PDFixer
             Antwoord a = Vraag("activate", key);
             if (a == null) return Status.Offline;
             Bewaar(a);
+            if (CurrentStatus == Status.Active) Telemetry.Activated();
             return CurrentStatus;
         }
 

@@ -64,16 +64,7 @@ namespace PDFixer.Ui2
             _voortgang.Height = 14;
             _voortgang.Visible = false;
 
-            var instellingen = new InstellingenFlyout();
-            instellingen.TaalGewijzigd += (s, e) => RailTeksten();
-            instellingen.RailTekstGewijzigd += (s, aan) =>
-            {
-                Settings.Set("UI", "RailTekst", aan ? "1" : "0");
-                _railTekst = aan;
-                RailTeksten();
-            };
-            instellingen.DiagnoseGevraagd += (s, e) => ToonDiagnose();
-            VoegFlyoutToe(instellingen, "set_title");
+            VoegFlyoutToe(MaakInstellingen(), "set_title");
 
             // Docken gaat van het laatst toegevoegde naar het eerste: de pagina vult wat overblijft.
             Controls.Add(_beeld);
@@ -87,6 +78,40 @@ namespace PDFixer.Ui2
             RailTeksten();
         }
 
+        /// <summary>De instellingen-flyout met zijn handlers. Hij leest zijn teksten en de
+        /// licentiestatus bij het bouwen: na een taalwissel (als het event van de keuzelijst
+        /// klaar is) en bij elke keer openen wordt hij opnieuw gebouwd.</summary>
+        private InstellingenFlyout MaakInstellingen()
+        {
+            var instellingen = new InstellingenFlyout();
+            instellingen.TaalGewijzigd += (s, e) => BeginInvoke((Action)(() => VervangInstellingen()));
+            instellingen.RailTekstGewijzigd += (s, aan) =>
+            {
+                Settings.Set("UI", "RailTekst", aan ? "1" : "0");
+                _railTekst = aan;
+                RailTeksten();
+            };
+            instellingen.DiagnoseGevraagd += (s, e) => ToonDiagnose();
+            return instellingen;
+        }
+
+        /// <summary>Zet een nieuwe instellingen-flyout op de plek van de oude, open of dicht zoals die.</summary>
+        private Flyout VervangInstellingen()
+        {
+            int i = _flyouts.FindIndex(t => t.Item1 is InstellingenFlyout);
+            var oud = _flyouts[i];
+            Flyout nieuw = MaakInstellingen();
+            nieuw.Dock = DockStyle.Left;
+            nieuw.Visible = oud.Item1.Visible;
+            _flyouts[i] = Tuple.Create(nieuw, oud.Item2, oud.Item3);
+            Controls.Add(nieuw);
+            Controls.SetChildIndex(nieuw, Controls.GetChildIndex(oud.Item1));
+            Controls.Remove(oud.Item1);
+            oud.Item1.Dispose();
+            RailTeksten();
+            return nieuw;
+        }
+
         private void VoegFlyoutToe(Flyout f, string titelSleutel)
         {
             f.Dock = DockStyle.Left;
@@ -95,7 +120,7 @@ namespace PDFixer.Ui2
             knop.FlatAppearance.BorderSize = 0;
             knop.BackColor = _rail.BackColor;
             knop.Paint += TekenRailKnop;
-            knop.Click += (s, e) => WisselFlyout(f);
+            knop.Click += (s, e) => WisselFlyout(_flyouts.Find(t => t.Item2 == knop).Item1);
             _rail.Controls.Add(knop);
             _flyouts.Add(Tuple.Create(f, (Button)knop, titelSleutel));
         }
@@ -147,6 +172,7 @@ namespace PDFixer.Ui2
         private void WisselFlyout(Flyout f)
         {
             bool open = !f.Visible;
+            if (open && f is InstellingenFlyout) f = VervangInstellingen();
             foreach (var t in _flyouts) { t.Item1.Visible = open && t.Item1 == f; t.Item2.Invalidate(); }
         }
 
@@ -177,6 +203,12 @@ namespace PDFixer.Ui2
             ToonPagina(1, bmp);
             Telemetry.PdfOpened();
 
+            ToonOndertekening(info);
+        }
+
+        /// <summary>De infobalk: wie ondertekende en of de handtekening nog intact is.</summary>
+        private void ToonOndertekening(OndertekeningInfo info)
+        {
             _info.Text = "";
             _info.Visible = info.Aantal > 0;
             if (info.Aantal > 0)
@@ -280,6 +312,8 @@ namespace PDFixer.Ui2
                 if (lib.SaveToFile(_pad) != 1) throw new IOException(Path.GetFileName(_pad));
                 _pdf = File.ReadAllBytes(_pad);
                 if (lib.OutputPdf20Brotli) _pdf = ZonderBrotli(_pdf);
+                // Herschreven: een handtekening is nu gebroken, de infobalk toont het bestand zoals het nu is.
+                ToonOndertekening(OndertekeningScan.Onderzoek(_pad));
             }
             catch (Exception ex)
             {
