@@ -36,10 +36,13 @@ namespace PDFixer.Tests
             // Ook de nummers van xref- en objectstreams blijven bezet (LtvExtender nummert erboven).
             Assert.Equal(((PdfNumber)doc.Trailer.Get("Size")).Value - 1, doc.Objects.Keys.Max());
 
+            doc.Catalog.Set("Lang", new PdfString(PdfText.Latin1.GetBytes("a\rb"), false));   // een CR in een letterlijke string
             string uit = Pad("uit.pdf");
             File.WriteAllBytes(uit, PdfWriter.Write(doc.Objects, doc.Gens, doc.Trailer));
             Assert.Equal(0, TestHulp.Draai("qpdf", "--check \"" + uit + "\"").Item1);
-            Assert.Equal(new[] { "een", "twee", "drie" }, Teksten(PdfDocument.Load(File.ReadAllBytes(uit))));
+            PdfDocument terug = PdfDocument.Load(File.ReadAllBytes(uit));
+            Assert.Equal(new[] { "een", "twee", "drie" }, Teksten(terug));
+            Assert.Equal("a\rb", PdfText.Latin1.GetString(((PdfString)terug.Catalog.Get("Lang")).Bytes));
         }
 
         [Fact]

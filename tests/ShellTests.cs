@@ -212,6 +212,17 @@ namespace PDFixer.Tests
             finally { if (!eerste.HasExited) eerste.Kill(); }
         }
 
+        /// <summary>Een venster dat dichtgaat antwoordt met byte 0: de nieuwe start opent dan zelf een venster.</summary>
+        [Fact]
+        public void TweedeStart_VensterGaatDicht_GeeftGeenOntvangstTerug()
+        {
+            var venster = new ShellForm();
+            EenVenster.Luister(venster);
+            venster.Show();
+            venster.Close();
+            Assert.False(EenVenster.StuurNaarLopende(new[] { Pdf(TestPdf.Maak("a")) }));
+        }
+
         private Process Start(string pdf)
         {
             var psi = new ProcessStartInfo("mono", "\"" + typeof(ShellForm).Assembly.Location + "\" \"" + pdf + "\"")

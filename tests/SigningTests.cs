@@ -7,6 +7,7 @@ using System.Linq;
 using System.Net;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
+using Org.BouncyCastle.Asn1;
 using TalbeNia;
 using TalbeNia.Cos;
 using TalbeNia.Signing;
@@ -129,6 +130,28 @@ namespace PDFixer.Tests
                 File.WriteAllBytes(pad, uitvoer);
                 Assert.Matches("Title: +Proef", TestHulp.Draai("pdfinfo", "\"" + pad + "\"").Item2);
             }
+        }
+
+        /// <summary>Zoals andere tekenaars het schrijven: de CMS in BER met onbepaalde lengte (0x80), en
+        /// /Contents vóór /ByteRange in het handtekeningwoordenboek.</summary>
+        [Fact]
+        public void Ltv_BerZonderLengteEnContentsVoorByteRange_HandtekeningGevonden()
+        {
+            byte[] getekend = PadesSigner.Sign(TestPdf.Maak("x"), _f.Certs.Gekwalificeerd, Opties());
+            string s = PdfText.Latin1.GetString(getekend);
+            int br = s.LastIndexOf("/ByteRange"), c0 = s.IndexOf("/Contents", br), h0 = s.IndexOf('<', c0) + 1, h1 = s.IndexOf('>', h0);
+            byte[] der = Enumerable.Range(0, (h1 - h0) / 2).Select(i => Convert.ToByte(s.Substring(h0 + 2 * i, 2), 16)).ToArray();
+            var ci = Org.BouncyCastle.Asn1.Cms.ContentInfo.GetInstance(new Asn1InputStream(der).ReadObject());
+            byte[] ber = new BerSequence(ci.ContentType, new BerTaggedObject(0, ci.Content)).GetEncoded(Asn1Encodable.Ber);
+            Assert.Equal(0x80, ber[1]);
+            s = s.Substring(0, h0) + BitConverter.ToString(ber).Replace("-", "").PadRight(h1 - h0, '0') + s.Substring(h1);
+            Assert.True(Onderzoek(PdfText.Latin1.GetBytes(s)).Intact);
+
+            int b1 = s.IndexOf(']', br);
+            s = s.Substring(0, br) + s.Substring(c0, h1 + 1 - c0) + " " + s.Substring(br, b1 + 1 - br) + s.Substring(h1 + 1);
+            PdfDocument doc = PdfDocument.Load(LtvExtender.AddValidationInfo(PdfText.Latin1.GetBytes(s)));
+            PdfDict dss = (PdfDict)doc.Resolve(doc.Catalog.Get("DSS"));
+            Assert.Equal(2, ((PdfArray)dss.Get("Certs")).Count);
         }
 
         [Fact]

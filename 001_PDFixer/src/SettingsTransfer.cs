@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
+using System.Linq;
 using System.Text;
 using Microsoft.Win32;
 
@@ -246,7 +247,7 @@ namespace PDFixer
                 }
                 LetterheadWriter.SaveSet(edit, origineel);
             }
-            catch { }
+            catch (Exception ex) { throw new IOException("set \"" + edit.Name + "\" niet bewaard: " + ex.Message, ex); }
         }
 
         /// <summary>
@@ -273,8 +274,14 @@ namespace PDFixer
                 }
                 try
                 {
+                    // Same size is not enough: only the same content is the same file.
                     if (new FileInfo(pad).Length == entry.Length)
-                        return pad;
+                        using (Stream s = entry.Open())
+                        using (MemoryStream ms = new MemoryStream())
+                        {
+                            s.CopyTo(ms);
+                            if (ms.ToArray().SequenceEqual(File.ReadAllBytes(pad))) return pad;
+                        }
                 }
                 catch { }
             }

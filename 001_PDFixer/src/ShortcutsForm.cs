@@ -49,6 +49,8 @@ namespace PDFixer
 
             Font bold = new Font("Microsoft Sans Serif", 8.25f, FontStyle.Bold);
             Font norm = new Font("Microsoft Sans Serif", 8.25f);
+            // Labels do not dispose a font they are given, so the form does.
+            Disposed += delegate { bold.Dispose(); norm.Dispose(); };
 
             // Running vertical cursor shared by both lambdas; each group header advances it by 20
             // and each shortcut row by 19.

@@ -131,6 +131,8 @@ namespace PDFixer
                 f.ClientSize = new Size(470, 148);
 
                 Image logo = LaadLogo();
+                // A PictureBox does not dispose its image, so the bitmap goes with the box.
+                if (logo != null) pb.Disposed += delegate { logo.Dispose(); };
                 int textX = 16;
                 if (logo != null)
                 {

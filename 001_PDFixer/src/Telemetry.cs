@@ -28,6 +28,7 @@ namespace PDFixer
         const int UPLOAD_STALE_DAYS = 7;
         const int HTTP_TIMEOUT_MS = 8000;
         static readonly object _lock = new object();
+        static readonly object _uploadLock = new object();
         /// <summary>
         /// ToString(3) gives major.minor.build, for example "2.4.1". It is used in both the
         /// User-Agent and the version field.
@@ -326,6 +327,9 @@ namespace PDFixer
 
         static void DoUpload()
         {
+            // One upload at a time: the exit flush waits for a stale upload still in flight and
+            // then sees the counts that upload subtracted, so nothing is sent twice.
+            lock (_uploadLock)
             try
             {
                 TelemetryState snap;

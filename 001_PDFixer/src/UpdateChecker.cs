@@ -137,7 +137,8 @@ namespace PDFixer
                         wc.DownloadFileAsync(new Uri(DownloadUrl), zipPath);
                         done.Wait();
                     }
-                    if (downloadEx != null) throw downloadEx;
+                    // A failed or broken-off download leaves no folder or partial archive behind.
+                    if (downloadEx != null) { try { Directory.Delete(updateDir, true); } catch { } throw downloadEx; }
                     onProgress?.Invoke(-1); // toon "Pakken uit…" in de balk
 
                     // Schrijf PowerShell-updatescript (UTF-8 met BOM).

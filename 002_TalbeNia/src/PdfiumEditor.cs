@@ -414,8 +414,8 @@ namespace TalbeNia
                 // object stays, so no more than the word disappears.
                 if (r - l > vakBreedte * 1.25 + 2) continue; // breder dan het woord: niet opruimen
                 ruimen.Add(o);
-                // The font of the first removed object is kept: a font handle from the document,
-                // not closed here.
+                // The font of the first removed object is kept: a handle held by that object, so
+                // the removed objects are destroyed only after the new text object exists.
                 if (genTekstObj == IntPtr.Zero) { genTekstObj = FPDFTextObj_GetFont(o); tekstObjHulp = o; }
             }
             if (tekstObjHulp != IntPtr.Zero)
@@ -441,10 +441,11 @@ namespace TalbeNia
             }
 
             string pad;
+            var weg = new List<IntPtr>();
             if (ruimen.Count > 0)
             {
                 foreach (IntPtr o in ruimen)
-                    if (FPDFPage_RemoveObject(page, o) != 0) FPDFPageObj_Destroy(o);
+                    if (FPDFPage_RemoveObject(page, o) != 0) weg.Add(o);
                 pad = origineelFont && genTekstObj != IntPtr.Zero ? "herzet-origineel" : "herzet-standaard";
             }
             else if (origineelFont && genTekstObj != IntPtr.Zero)
@@ -537,6 +538,7 @@ namespace TalbeNia
             }
             finally
             {
+                foreach (IntPtr o in weg) FPDFPageObj_Destroy(o);
                 // Only a font loaded here is closed; the original font stays with the document.
                 if (standFont != IntPtr.Zero)
                 {

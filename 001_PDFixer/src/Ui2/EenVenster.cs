@@ -77,13 +77,14 @@ namespace PDFixer.Ui2
 
                     // wacht met een time-out: een lopend venster dat hangt in een modale
                     // dialoog leest de pijp dan niet
-                    var asyncopdracht = pijp.BeginRead(new byte[1], 0, 1, null, null);
+                    byte[] antwoord = new byte[1];
+                    var asyncopdracht = pijp.BeginRead(antwoord, 0, 1, null, null);
                     // The waiting read is abandoned when the wait times out. Returning false makes
                     // this start open its own window.
                     if (!asyncopdracht.AsyncWaitHandle.WaitOne(3000)) return false; // het lopende venster
                     // The reply byte is 1 only if the window queued the paths. 0, or a closed pipe
                     // that reads 0 bytes, means it was not received.
-                    return pijp.EndRead(asyncopdracht) == 1;                    // reageert niet
+                    return pijp.EndRead(asyncopdracht) == 1 && antwoord[0] == 1; // reageert niet
                 }
             }
             catch (TimeoutException) { return false; }

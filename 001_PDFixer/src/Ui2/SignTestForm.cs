@@ -251,8 +251,8 @@ namespace PDFixer.Ui2
                 var ondertekend = PadesSigner.Sign(origineel, cert, opties);
 
                 string soort = "PAdES-B";
-                // The label only reflects the options chosen. If LTV succeeds it becomes PAdES-LT,
-                // and the Brotli suffix is then dropped.
+                // The label only reflects the options chosen. If LTV succeeds a timestamped
+                // signature becomes PAdES-LT, one without a timestamp gets ", LTV".
                 if (_tijdstempel.Checked) soort = "PAdES-T";
                 if (_brotli.Checked) soort += ", PDF 2.0 Brotli";
 
@@ -265,7 +265,7 @@ namespace PDFixer.Ui2
                         // Validation data is added to the bytes that are already signed. If that
                         // fails, the signed bytes without LTV are still saved.
                         ondertekend = LtvExtender.AddValidationInfo(ondertekend);
-                        soort = "PAdES-LT";
+                        soort = _tijdstempel.Checked ? soort.Replace("PAdES-T", "PAdES-LT") : soort + ", LTV";
                     }
                     catch (Exception ex)
                     {

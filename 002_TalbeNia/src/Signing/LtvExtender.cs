@@ -226,9 +226,12 @@ namespace TalbeNia.Signing
             // signature.
             int br = s.LastIndexOf("/ByteRange");
             if (br < 0) throw new PdfException("Geen handtekening (/ByteRange) gevonden");
-            // The hex string is the first '<' after the next /Contents. If the markers are
-            // missing, the index can be -1 and Substring throws.
-            int open = s.IndexOf('<', s.IndexOf("/Contents", br));
+            // The hex string is the first '<' after the signature dictionary's /Contents: the one
+            // before /ByteRange when no "endobj" lies between them, else the next one after it. If
+            // the markers are missing, the index can be -1 and Substring throws.
+            int voor = s.LastIndexOf("/Contents", br);
+            int ct = voor >= 0 && s.IndexOf("endobj", voor, br - voor) < 0 ? voor : s.IndexOf("/Contents", br);
+            int open = s.IndexOf('<', ct);
             int close = s.IndexOf('>', open);
             string hex = s.Substring(open + 1, close - open - 1);
             byte[] der = new byte[hex.Length / 2];
@@ -250,6 +253,9 @@ namespace TalbeNia.Signing
             // A short-form length byte below 0x80 is the content length itself, so 30 45 gives 2 +
             // 69 = 71.
             if (b < 0x80) return 2 + b;
+            // Onbepaalde lengte (BER, 0x80): de parser leest tot en met het einde-van-inhoud, en
+            // daar staat de stroom dan.
+            if (b == 0x80) { MemoryStream ms = new MemoryStream(d); new Asn1InputStream(ms).ReadObject(); return (int)ms.Position; }
             int n = b & 0x7F, len = 0;
             for (int i = 0; i < n; i++) len = (len << 8) | d[2 + i];
             return 2 + n + len;

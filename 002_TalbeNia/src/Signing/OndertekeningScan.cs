@@ -127,7 +127,7 @@ namespace TalbeNia.Signing
             long a0 = (long)range.NumAt(0), a1 = (long)range.NumAt(1), a2 = (long)range.NumAt(2), a3 = (long)range.NumAt(3);
             // The range must start at 0, fit inside the file, and have ordered segments. Otherwise
             // the signature counts as not intact.
-            if (a0 != 0 || a1 < 0 || a2 < a1 || a2 + a3 > data.Length || a1 + a3 <= 0)
+            if (a0 != 0 || a1 < 0 || a2 < a1 || a3 < 0 || a2 + a3 > data.Length || a1 + a3 <= 0)
             { info.Intact = false; return; }
             byte[] gehasht = new byte[a1 + a3];
             // The signed bytes are rebuilt as the first segment joined to the second, leaving out
@@ -188,6 +188,13 @@ namespace TalbeNia.Signing
             int b = raw[1];
             long totaal;
             if (b < 0x80) totaal = 2 + b;
+            else if (b == 0x80)
+            {
+                // Onbepaalde lengte (BER): de parser leest tot en met het einde-van-inhoud.
+                MemoryStream ms = new MemoryStream(raw);
+                new Org.BouncyCastle.Asn1.Asn1InputStream(ms).ReadObject();
+                totaal = ms.Position;
+            }
             else
             {
                 int n = b & 0x7F;

@@ -60,7 +60,7 @@ namespace TalbeNia.Signing
             sig.Set("Type", new PdfName("Sig"));
             sig.Set("Filter", new PdfName("Adobe.PPKLite"));
             sig.Set("SubFilter", new PdfName(options.Pades ? "ETSI.CAdES.detached" : "adbe.pkcs7.detached"));
-            // /ByteRange vóór /Contents: LtvExtender zoekt /Contents ná de laatste /ByteRange.
+            // /ByteRange vóór /Contents, zoals de plaatshouders hieronder worden ingevuld.
             sig.Set("ByteRange", Getallen(0, Plaatshouder, Plaatshouder, Plaatshouder));
             sig.Set("Contents", new PdfString(new byte[options.EstimatedSize], true));
             sig.Set("M", new PdfString(PdfDatum(tijd)));
