@@ -245,7 +245,7 @@ namespace TalbeNia.Signing
             return exact;
         }
 
-        private static int DerObjectLength(byte[] d)
+        internal static int DerObjectLength(byte[] d)
         {
             // Lengths of one byte or less come back unchanged.
             if (d.Length < 2) return d.Length;

@@ -188,13 +188,7 @@ namespace TalbeNia.Signing
             int b = raw[1];
             long totaal;
             if (b < 0x80) totaal = 2 + b;
-            else if (b == 0x80)
-            {
-                // Onbepaalde lengte (BER): de parser leest tot en met het einde-van-inhoud.
-                MemoryStream ms = new MemoryStream(raw);
-                new Org.BouncyCastle.Asn1.Asn1InputStream(ms).ReadObject();
-                totaal = ms.Position;
-            }
+            else if (b == 0x80) totaal = LtvExtender.DerObjectLength(raw);   // onbepaalde lengte (BER)
             else
             {
                 int n = b & 0x7F;
