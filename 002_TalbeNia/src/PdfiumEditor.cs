@@ -282,7 +282,7 @@ namespace TalbeNia
                                     // Delta is the new right edge minus the old one: a word that
                                     // grows by 6 points moves the adjoining text 6 points to the
                                     // right.
-                                    SchuifRegelRest(page, snelObj, r0, vakOnder, vakBoven, r1 - (float)r0, kp);
+                                    SchuifRegelRest(page, snelObj, r0, vakOnder, vakBoven, r1 - r0, kp);
                                 }
                                 if (FPDFPage_GenerateContent(page) != 0)
                                 {
@@ -394,7 +394,7 @@ namespace TalbeNia
             uint fr = 0, fg = 0, fb = 0, fa = 255;
             string fontNaam = "";
             int nObj = FPDFPage_CountObjects(page);
-            IntPtr genTekstObj = IntPtr.Zero, tekstObjHulp = IntPtr.Zero;
+            IntPtr bronFont = IntPtr.Zero, tekstObjHulp = IntPtr.Zero;
             for (int i = 0; i < nObj; i++)
             {
                 IntPtr o = FPDFPage_GetObject(page, i);
@@ -416,7 +416,7 @@ namespace TalbeNia
                 ruimen.Add(o);
                 // The font of the first removed object is kept: a handle held by that object, so
                 // the removed objects are destroyed only after the new text object exists.
-                if (genTekstObj == IntPtr.Zero) { genTekstObj = FPDFTextObj_GetFont(o); tekstObjHulp = o; }
+                if (bronFont == IntPtr.Zero) { bronFont = FPDFTextObj_GetFont(o); tekstObjHulp = o; }
             }
             if (tekstObjHulp != IntPtr.Zero)
             {
@@ -425,9 +425,7 @@ namespace TalbeNia
                 if (FPDFPageObj_GetFillColor(tekstObjHulp, out r0, out g0, out b0, out a0) != 0)
                 { fr = r0; fg = g0; fb = b0; fa = a0 == 0 ? 255u : a0; }
                 fontNaam = FontFamilie(tekstObjHulp);
-                // Uses the non-short-circuit &; with only boolean operands the outcome is the same
-                // as &&.
-                if (genTekstObj == IntPtr.Zero & origineelFont) genTekstObj = FPDFTextObj_GetFont(tekstObjHulp);
+                if (bronFont == IntPtr.Zero && origineelFont) bronFont = FPDFTextObj_GetFont(tekstObjHulp);
             }
 
             // alleen onzichtbare (OCR-)tekst in het vak: niet bewerken
@@ -446,9 +444,9 @@ namespace TalbeNia
             {
                 foreach (IntPtr o in ruimen)
                     if (FPDFPage_RemoveObject(page, o) != 0) weg.Add(o);
-                pad = origineelFont && genTekstObj != IntPtr.Zero ? "herzet-origineel" : "herzet-standaard";
+                pad = origineelFont && bronFont != IntPtr.Zero ? "herzet-origineel" : "herzet-standaard";
             }
-            else if (origineelFont && genTekstObj != IntPtr.Zero)
+            else if (origineelFont && bronFont != IntPtr.Zero)
             {
                 pad = "herzet-origineel";
                 // Nothing was removed but the original font is there: a white cover hides the old
@@ -485,7 +483,7 @@ namespace TalbeNia
                     IntPtr font;
                     if (pad == "herzet-origineel")
                     {
-                        font = genTekstObj;
+                        font = bronFont;
                     }
                     else
                     {
@@ -578,9 +576,9 @@ namespace TalbeNia
                             // Index is the position in the PDFium order: a higher index is drawn
                             // later, so lies on top.
                             PaginaObject po = new PaginaObject { Index = i, Soort = FPDFPageObj_GetType(o) };
-                            float l, b2, r, t;
-                            if (FPDFPageObj_GetBounds(o, out l, out b2, out r, out t) != 0)
-                            { po.Links = l; po.Onder = b2; po.Rechts = r; po.Boven = t; }
+                            float l, b, r, t;
+                            if (FPDFPageObj_GetBounds(o, out l, out b, out r, out t) != 0)
+                            { po.Links = l; po.Onder = b; po.Rechts = r; po.Boven = t; }
                             if (po.Soort == 1) // tekstobject: ook de tekst meegeven
                                 po.Tekst = TekstVanObject(o, textPage) ?? "";
                             lijst.Add(po);
@@ -708,7 +706,7 @@ namespace TalbeNia
                     {
                         IntPtr hit = BovensteObjectOp(page, x, y, 3);
                         if (hit == IntPtr.Zero) { res.Fout = "geen afbeelding op dit punt"; return res; }
-                        using (System.IO.MemoryStream ms = new System.IO.MemoryStream(beeld))
+                        using (MemoryStream ms = new MemoryStream(beeld))
                         using (Image img = Image.FromStream(ms))
                         using (Bitmap bmp = new Bitmap(img.Width, img.Height,
                                         System.Drawing.Imaging.PixelFormat.Format32bppArgb))
@@ -865,10 +863,10 @@ namespace TalbeNia
                     if (page == IntPtr.Zero) { res.Fout = "pagina niet laadbaar"; return res; }
                     try
                     {
-                        double pwL = 0, phL = 0;
+                        double paginaBreedte = 0, paginaHoogte = 0;
                         // Older pdfium.dll builds without the float functions leave the size at 0;
                         // the background check is then skipped.
-                        try { pwL = FPDF_GetPageWidthF(page); phL = FPDF_GetPageHeightF(page); }
+                        try { paginaBreedte = FPDF_GetPageWidthF(page); paginaHoogte = FPDF_GetPageHeightF(page); }
                         catch { }
                         var keuze = new List<IntPtr>();
                         int n = FPDFPage_CountObjects(page);
@@ -884,7 +882,7 @@ namespace TalbeNia
                             double mx = (l + r) / 2, my = (b + tt) / 2;
                             if (mx < links || mx > rechts || my < onder || my > boven) continue;
                             // paginavullend pad (achtergrond) blijft staan
-                            if (t == 2 && pwL > 0 && (r - l) > pwL * 0.9 && (tt - b) > phL * 0.9) continue;
+                            if (t == 2 && paginaBreedte > 0 && (r - l) > paginaBreedte * 0.9 && (tt - b) > paginaHoogte * 0.9) continue;
                             keuze.Add(o);
                         }
                         if (keuze.Count == 0) { res.Fout = "niets in de selectie"; return res; }
@@ -927,13 +925,13 @@ namespace TalbeNia
                         if (textPage == IntPtr.Zero) return "";
                         try
                         {
-                            int mijnet = FPDFText_CountChars(textPage);
-                            if (mijnet <= 0) return "";
+                            int aantal = FPDFText_CountChars(textPage);
+                            if (aantal <= 0) return "";
                             // One extra element for the closing null character that
                             // FPDFText_GetText writes.
-                            ushort[] buf = new ushort[mijnet + 1];
-                            int gezien = FPDFText_GetText(textPage, 0, mijnet, buf);
-                            System.Text.StringBuilder sb = new System.Text.StringBuilder(mijnet);
+                            ushort[] buf = new ushort[aantal + 1];
+                            int gezien = FPDFText_GetText(textPage, 0, aantal, buf);
+                            System.Text.StringBuilder sb = new System.Text.StringBuilder(aantal);
                             // The returned count includes the closing null, so the last character
                             // is skipped.
                             for (int i = 0; i < gezien - 1; i++) sb.Append((char)buf[i]);
@@ -1001,7 +999,7 @@ namespace TalbeNia
         {
             WoordAttributen w = new WoordAttributen();
             string fout;
-            if (!TalbeNia.PdfiumRenderer.Beschikbaar(out fout) || pdf == null) return w;
+            if (!PdfiumRenderer.Beschikbaar(out fout) || pdf == null) return w;
             GCHandle hPdf = GCHandle.Alloc(pdf, GCHandleType.Pinned);
             try
             {
@@ -1061,8 +1059,8 @@ namespace TalbeNia
                 // "een" in "geen" does not count.
                 bool voor = zoek == 0 || !char.IsLetterOrDigit(tekst[zoek - 1]);
                 int na = zoek + woord.Length;
-                bool achte = na >= tekst.Length || !char.IsLetterOrDigit(tekst[na]);
-                if (voor && achte)
+                bool achter = na >= tekst.Length || !char.IsLetterOrDigit(tekst[na]);
+                if (voor && achter)
                 {
                     // Returns -1 at a second separate occurrence, so only a unique occurrence
                     // gives a position.
@@ -1080,7 +1078,7 @@ namespace TalbeNia
                                         double rechts, double boven)
         {
             string fout;
-            if (!TalbeNia.PdfiumRenderer.Beschikbaar(out fout) || pdf == null) return "";
+            if (!PdfiumRenderer.Beschikbaar(out fout) || pdf == null) return "";
             GCHandle hPdf = GCHandle.Alloc(pdf, GCHandleType.Pinned);
             try
             {
@@ -1160,7 +1158,7 @@ namespace TalbeNia
             if (pad == null) return IntPtr.Zero;
             try
             {
-                byte[] data = System.IO.File.ReadAllBytes(pad);
+                byte[] data = File.ReadAllBytes(pad);
                 GCHandle h = GCHandle.Alloc(data, GCHandleType.Pinned);
                 try
                 {

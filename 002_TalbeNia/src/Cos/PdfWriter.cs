@@ -220,14 +220,13 @@ namespace TalbeNia.Cos
             // Encrypted bytes are arbitrary, so they are always written in hex form.
             if (Encrypting()) { b = _crypto.Encrypt(b, _wNum, _wGen); hex = true; }
             // Onafdrukbare inhoud als hexadecimale string.
-            bool printable = false;
+            bool onafdrukbaar = false;
             foreach (byte c in b)
             {
-                // Any control byte other than tab, LF or CR forces hex output, whatever the flag's
-                // name suggests.
-                if (c < 32 && c != 9 && c != 10 && c != 13) { printable = true; break; }
+                // Any control byte other than tab, LF or CR forces hex output.
+                if (c < 32 && c != 9 && c != 10 && c != 13) { onafdrukbaar = true; break; }
             }
-            if (printable || hex)
+            if (onafdrukbaar || hex)
             {
                 Ascii("<");
                 foreach (byte c in b) Ascii(c.ToString("X2", CultureInfo.InvariantCulture));

@@ -84,7 +84,7 @@ namespace TalbeNia.Signing
             if (a == null) return;
             // A value that cannot be parsed as a timestamp token is skipped without failing the
             // whole collection.
-            foreach (Org.BouncyCastle.Asn1.Asn1Encodable v in a.AttrValues)
+            foreach (Asn1Encodable v in a.AttrValues)
             {
                 try
                 {
@@ -104,7 +104,7 @@ namespace TalbeNia.Signing
                 Asn1OctetString ext = c.GetExtensionValue(X509Extensions.CrlDistributionPoints);
                 if (ext == null) return urls;
                 CrlDistPoint cdp = CrlDistPoint.GetInstance(Asn1Object.FromByteArray(
-                    ((Asn1OctetString)ext).GetOctets()));
+                    ext.GetOctets()));
                 foreach (DistributionPoint dp in cdp.GetDistributionPoints())
                 {
                     DistributionPointName dpn = dp.DistributionPointName;

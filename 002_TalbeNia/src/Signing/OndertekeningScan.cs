@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using TalbeNia.Cos;
+using Org.BouncyCastle.Asn1.Pkcs;
 using Org.BouncyCastle.Asn1.X509;
 using Org.BouncyCastle.Cms;
 using Org.BouncyCastle.Utilities.Collections;
@@ -148,10 +149,10 @@ namespace TalbeNia.Signing
                     {
                         info.Intact = si.Verify(c);
                         IList<string> cn = c.SubjectDN.GetValueList(X509Name.CN);
-                        if (cn.Count > 0) info.Ondertekenaar = Convert.ToString(cn[0]);
+                        if (cn.Count > 0) info.Ondertekenaar = cn[0];
                         info.Onderwerp = c.SubjectDN.ToString();
                         IList<string> an = c.IssuerDN.GetValueList(X509Name.CN);
-                        info.Uitgever = an.Count > 0 ? Convert.ToString(an[0]) : c.IssuerDN.ToString();
+                        info.Uitgever = an.Count > 0 ? an[0] : c.IssuerDN.ToString();
                         info.GeldigVan = c.NotBefore.ToLocalTime();
                         info.GeldigTot = c.NotAfter.ToLocalTime();
                         info.Serienummer = c.SerialNumber.ToString(16).ToUpperInvariant();
@@ -167,9 +168,9 @@ namespace TalbeNia.Signing
                         }
                         break;
                     }
-                    // tijdstempel: signature-time-stamp-token (OID 1.2.840.113549.1.9.16.2.14)
+                    // tijdstempel: signature-time-stamp-token
                     if (si.UnsignedAttributes != null && si.UnsignedAttributes[
-                            new Org.BouncyCastle.Asn1.DerObjectIdentifier("1.2.840.113549.1.9.16.2.14")] != null)
+                            PkcsObjectIdentifiers.IdAASignatureTimeStampToken] != null)
                         info.Tijdstempel = true;
                     // Only the first SignerInfo is examined.
                     break;
