@@ -92,15 +92,15 @@ namespace PDFixer
                 Visible = !string.IsNullOrEmpty(promoLine) && LicenseChecker.CurrentStatus != LicenseChecker.Status.Active
             };
 
-            string warProp = PrijsInfo.GarantieRegel();
+            string garantieRegel = PrijsInfo.GarantieRegel();
 
             Label lblWarranty = new Label
             {
                 Location = new Point(20, 271), Size = new Size(458, 16),
                 Font = new Font("Segoe UI", 8.5f),
                 ForeColor = Color.FromArgb(40, 140, 80),
-                Text = warProp,
-                Visible = !string.IsNullOrEmpty(warProp) && LicenseChecker.CurrentStatus != LicenseChecker.Status.Active
+                Text = garantieRegel,
+                Visible = !string.IsNullOrEmpty(garantieRegel) && LicenseChecker.CurrentStatus != LicenseChecker.Status.Active
             };
 
             Button btnBuy = new Button
@@ -309,15 +309,15 @@ namespace PDFixer
                     string expiry = LicenseChecker.LicenseExpiry == DateTime.MaxValue
                         ? Lang.Get("lic_form_no_expiry")
                         : string.Format(Lang.Get("lic_form_expiry"), LicenseChecker.LicenseExpiry.ToLocalTime().ToString("d MMM yyyy"));
-                    string base2 = string.Format(Lang.Get("lic_form_status_active"), expiry);
+                    string regel = string.Format(Lang.Get("lic_form_status_active"), expiry);
                     // Offline-herinnering bij een geldige licentie.
                     if (LicenseChecker.ShowOfflineReminder)
                     {
                         string reminder = Lang.Get("lic_offline_reminder");
                         if (string.IsNullOrEmpty(reminder)) reminder = "verbind binnenkort om je licentie te vernieuwen ({0} dagen resterend)";
-                        base2 += "  •  " + string.Format(reminder, LicenseChecker.OfflineDaysLeft);
+                        regel += "  •  " + string.Format(reminder, LicenseChecker.OfflineDaysLeft);
                     }
-                    return base2;
+                    return regel;
                 case LicenseChecker.Status.Trial:
                     string vmSuffix = LicenseChecker.IsVirtualMachine ? " (VM: " + LicenseChecker.VMType + ")" : "";
                     // The trial template takes {0} as the virtual machine suffix, which may be

@@ -82,7 +82,7 @@ namespace PDFixer
             int bytesPerPixel = Image.GetPixelFormatSize(src.PixelFormat) / 8;
             int height = bd.Height;
             int widthBytes = bd.Width * bytesPerPixel;
-            byte* scan0 = (byte*)(void*)bd.Scan0;
+            byte* scan0 = (byte*)bd.Scan0;
 
             for (int y = 0; y < height; y++)
             {
@@ -113,7 +113,7 @@ namespace PDFixer
                             r = settings.Color.R;
                             g = settings.Color.G;
                             b = settings.Color.B;
-                            a = (byte)(a * (int)settings.Color.A / 255);
+                            a = (byte)(a * settings.Color.A / 255);
                         }
                         else
                         {
@@ -159,7 +159,7 @@ namespace PDFixer
    
                 byte[] scan = new byte[stride * h];
                 Marshal.Copy(bd.Scan0, scan, 0, scan.Length);
-                byte* scan0 = (byte*)(void*)bd.Scan0;
+                byte* scan0 = (byte*)bd.Scan0;
    
                 for (int y = 0; y < h; y++)
                 {

@@ -23,7 +23,7 @@ namespace PDFixer
     internal static class Telemetry
     {
         // PDFIXER_STATS_URL wijst het verzenden naar een andere server (de stand-in op deze machine).
-        static string ENDPOINT => System.Environment.GetEnvironmentVariable("PDFIXER_STATS_URL") ?? "https://stats.example/telemetry.php";
+        static string ENDPOINT => Environment.GetEnvironmentVariable("PDFIXER_STATS_URL") ?? "https://stats.example/telemetry.php";
         const string TOKEN = "YOUR_TELEMETRY_TOKEN";
         const int UPLOAD_STALE_DAYS = 7;
         const int HTTP_TIMEOUT_MS = 8000;
@@ -42,7 +42,6 @@ namespace PDFixer
         {
             get
             {
-                bool forceer = System.Environment.GetEnvironmentVariable("PDFIXER_TELEMETRY_FORCE") == "1";
                 return true; // PDFixer: geen beveiligde-omgeving/recente-check in PDFixer
             }
         }
@@ -496,7 +495,7 @@ namespace PDFixer
         {
             try
             {
-                string e = System.Environment.GetEnvironmentVariable("PDFIXER_UI");
+                string e = Environment.GetEnvironmentVariable("PDFIXER_UI");
                 if (e == "1") return 1;
                 if (e == "2") return 2;
                 // The PDFIXER_UI environment variable takes precedence over the saved setting. Any

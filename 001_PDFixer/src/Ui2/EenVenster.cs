@@ -59,12 +59,12 @@ namespace PDFixer.Ui2
                     // the normal first-start case.
                     pijp.Connect(800);
                     // sta het lopende venster toe zijn venster naar voren te brengen
-                    int wijzerPid;
+                    int serverPid;
                     // Only the server process may then take the foreground. Without this, Windows
                     // blocks the other window's SetForegroundWindow and it only flashes in the
                     // taskbar.
-                    if (GetNamedPipeServerProcessId(pijp.SafePipeHandle.DangerousGetHandle(), out wijzerPid))
-                        AllowSetForegroundWindow(wijzerPid);
+                    if (GetNamedPipeServerProcessId(pijp.SafePipeHandle.DangerousGetHandle(), out serverPid))
+                        AllowSetForegroundWindow(serverPid);
 
                     // Frame: a 4-byte length in native byte order, followed by the UTF-8 paths
                     // joined by "\n". Luister reads exactly this layout, so both sides must change
@@ -159,7 +159,7 @@ namespace PDFixer.Ui2
                         Ui2Log.Fout("luisteren naar volgende start", ex);
                         // The pause keeps an error that keeps recurring from turning into a tight
                         // loop.
-                        System.Threading.Thread.Sleep(1000);
+                        Thread.Sleep(1000);
                     }
                 }
             });

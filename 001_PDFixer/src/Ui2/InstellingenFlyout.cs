@@ -103,9 +103,9 @@ namespace PDFixer.Ui2
                         "Let op: dit is een nieuw PDF 2.0-formaat. PDF-XChange (10.6 en nieuwer) " +
                         "en Evriza kunnen het openen; Adobe Acrobat op dit moment nog niet. " +
                         "Gebruik het alleen als je weet dat de ontvanger het kan lezen.");
-                    System.Windows.Forms.MessageBox.Show(this, wat, "PDFixer",
-                        System.Windows.Forms.MessageBoxButtons.OK,
-                        System.Windows.Forms.MessageBoxIcon.Information);
+                    MessageBox.Show(this, wat, "PDFixer",
+                        MessageBoxButtons.OK,
+                        MessageBoxIcon.Information);
                 }
             };
             Inhoud.Controls.Add(_brotli);

@@ -128,7 +128,7 @@ namespace PDFixer.Ui2
             {
                 // If loading fails, the list view stays empty but _lijst keeps its old contents.
                 // Onderteken's bounds check still applies because no row can be selected.
-                gevonden = TalbeNia.Signing.CertStore.SigningCertificates();
+                gevonden = CertStore.SigningCertificates();
             }
             catch (Exception ex)
             {
@@ -138,7 +138,7 @@ namespace PDFixer.Ui2
 
             _lijst = new List<X509Certificate2>();
             foreach (var c in gevonden)
-                if (!_alleenQC.Checked || TalbeNia.Signing.CertStore.IsQualified(c))
+                if (!_alleenQC.Checked || CertStore.IsQualified(c))
                     _lijst.Add(c);
 
             foreach (var c in _lijst)
