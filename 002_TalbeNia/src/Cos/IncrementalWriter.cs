@@ -35,6 +35,27 @@ namespace TalbeNia.Cos
         }
 
         /// <summary>
+        /// De hele update: de bestaande bytes (zo nodig met een regeleinde erachter), de objecten in
+        /// de gegeven volgorde en de xref-sectie. offsets geeft waar elk object begint.
+        /// </summary>
+        public static byte[] Append(byte[] pdf, IEnumerable<KeyValuePair<int, byte[]>> objecten, Dictionary<int, int> gens,
+            int rootNum, long prevOff, int size, PdfDict vorigeTrailer, out SortedDictionary<int, long> offsets)
+        {
+            MemoryStream ms = new MemoryStream();
+            ms.Write(pdf, 0, pdf.Length);
+            if (pdf.Length == 0 || pdf[pdf.Length - 1] != '\n') ms.WriteByte((byte)'\n');
+            offsets = new SortedDictionary<int, long>();
+            foreach (KeyValuePair<int, byte[]> o in objecten)
+            {
+                // De xref-positie wijst naar de regel "n g obj", dus vóór het schrijven genomen.
+                offsets[o.Key] = ms.Position;
+                WriteObject(ms, o.Key, Gen(gens, o.Key), o.Value);
+            }
+            WriteXref(ms, offsets, gens, rootNum, prevOff, size, ms.Position, vorigeTrailer);
+            return ms.ToArray();
+        }
+
+        /// <summary>
         /// Schrijft de xref-sectie van de update (één subsectie per reeks opeenvolgende nummers),
         /// de trailer en startxref met %%EOF. De trailer houdt alle sleutels van de vorige trailer
         /// (Info, ID, Encrypt…) behalve Prev en XRefStm (§7.5.6), met nieuwe Size, Root en Prev.

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Security.Cryptography;
 using System.Text;
@@ -185,30 +186,10 @@ namespace TalbeNia.Signing
             updates[rootNum] = PdfWriter.EncodeValue(catalog);
             gens[rootNum] = doc.Gens.TryGetValue(rootNum, out int rg) ? rg : 0;
 
-            MemoryStream ms = new MemoryStream();
-            ms.Write(original, 0, original.Length);
-            // A newline is added when needed so that the first appended object starts on its own
-            // line.
-            if (original.Length == 0 || original[original.Length - 1] != '\n') ms.WriteByte((byte)'\n');
-            SortedDictionary<int, long> offsets = new SortedDictionary<int, long>();
-            foreach (KeyValuePair<int, byte[]> s in streams)
-            {
-                // Offsets are taken before each write, because the xref entries must point at the
-                // "n 0 obj" line.
-                offsets[s.Key] = ms.Position;
-                gens[s.Key] = 0;
-                IncrementalWriter.WriteObject(ms, s.Key, 0, s.Value);
-            }
-            foreach (KeyValuePair<int, byte[]> u in updates)
-            {
-                offsets[u.Key] = ms.Position;
-                IncrementalWriter.WriteObject(ms, u.Key, gens.ContainsKey(u.Key) ? gens[u.Key] : 0, u.Value);
-            }
-            // The xref section comes after all objects, and its offset becomes the new startxref.
-            long xrefOff = ms.Position;
-            IncrementalWriter.WriteXref(ms, offsets, gens, rootNum, prevOff, next, xrefOff,
-                doc.Trailer);
-            return ms.ToArray();
+            // The certificate and CRL streams come first, then the dictionaries, in number order.
+            SortedDictionary<int, long> offsets;
+            return IncrementalWriter.Append(original, streams.Concat(updates), gens, rootNum, prevOff, next,
+                doc.Trailer, out offsets);
         }
 
         private static byte[] StreamObject(byte[] der)

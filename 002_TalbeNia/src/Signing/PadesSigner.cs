@@ -149,19 +149,8 @@ namespace TalbeNia.Signing
                 gens[rootRef.Num] = rootRef.Gen;
             }
 
-            MemoryStream ms = new MemoryStream();
-            ms.Write(pdf, 0, pdf.Length);
-            if (pdf.Length == 0 || pdf[pdf.Length - 1] != '\n') ms.WriteByte((byte)'\n');
-            SortedDictionary<int, long> offsets = new SortedDictionary<int, long>();
-            foreach (KeyValuePair<int, byte[]> u in updates)
-            {
-                offsets[u.Key] = ms.Position;
-                if (!gens.ContainsKey(u.Key)) gens[u.Key] = 0;
-                IncrementalWriter.WriteObject(ms, u.Key, gens[u.Key], u.Value);
-            }
-            long xrefOff = ms.Position;
-            IncrementalWriter.WriteXref(ms, offsets, gens, rootRef.Num, prevOff, next, xrefOff, doc.Trailer);
-            byte[] uit = ms.ToArray();
+            SortedDictionary<int, long> offsets;
+            byte[] uit = IncrementalWriter.Append(pdf, updates, gens, rootRef.Num, prevOff, next, doc.Trailer, out offsets);
 
             // Plaatshouders invullen: /ByteRange over alles behalve de /Contents-hexstring (<…>).
             string tekst = PdfText.Latin1.GetString(uit);
